@@ -4,6 +4,24 @@ using System.Runtime.CompilerServices;
 using Microsoft.Scripting.Runtime;
 using Rhino.Geometry;
 
+// Python obj[i] and len(obj) on these types
+[assembly: ExtensionType(typeof(Plane), typeof(IterExtension))]
+[assembly: ExtensionType(typeof(Color), typeof(IterExtension))]
+[assembly: ExtensionType(typeof(Line), typeof(IterExtension))]
+[assembly: ExtensionType(typeof(Point2d), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Point2f), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Point3d), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Point3f), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Point4d), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Vector2d), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Vector2f), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Vector3d), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Vector3f), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Plane), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Color), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Interval), typeof(LengthExtension))]
+[assembly: ExtensionType(typeof(Line), typeof(LengthExtension))]
+
 /// <summary>
 /// Provides additional functionality for doing iterator and len methods on the Rhino Common.
 /// </summary>

@@ -325,7 +325,7 @@ namespace RhinoDLR_Python
           value = null;
         }
 
-        var items = value as List;
+        var items = value as PythonList;
 
         if (null != items && items.Count > 0)
         {
@@ -386,7 +386,7 @@ namespace RhinoDLR_Python
         if (null != module)
         {
           var moduleList = new List<string>();
-          var pythonDictionary = module.Get__dict__().items();
+          var pythonDictionary = module.Get__dict__().items().ToList();
           for (int i = 0; i < pythonDictionary.Count; i++)
           {
             var kvp = pythonDictionary[i] as PythonTuple;
@@ -466,7 +466,7 @@ namespace RhinoDLR_Python
           if (false == isEnum)
           {
             var obj = m_intellisense_scope.EvaluateExpression("dir(" + evalItem + ")");
-            var listCollection = obj as List;
+            var listCollection = obj as PythonList;
             if (null != listCollection)
             {
 

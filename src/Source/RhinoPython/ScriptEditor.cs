@@ -2,7 +2,6 @@ using Microsoft.Scripting;
 using Microsoft.Scripting.Hosting;
 using Rhino;
 using Rhino.Runtime;
-using Rhino.UI;
 using System;
 using System.IO;
 using System.Text;
