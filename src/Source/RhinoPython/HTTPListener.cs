@@ -55,7 +55,7 @@ namespace RhinoPythonHost
         m_listener.Start();
 
         var cxtStream = Observable
-          .Repeat(Observable.FromAsync(() => Task.Factory.FromAsync(m_listener.BeginGetContext, m_listener.EndGetContext, null)))
+          .While(() => m_listener.IsListening, Observable.FromAsync(() => Task.Factory.FromAsync(m_listener.BeginGetContext, m_listener.EndGetContext, null)))
           .Retry()
           .Publish()
           .RefCount();
