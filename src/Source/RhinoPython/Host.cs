@@ -80,7 +80,7 @@ namespace RhinoPython
     public static bool ExecuteStatements(string statements, bool interactive, ScriptScope scope)
     {
       var kind = interactive ? SourceCodeKind.InteractiveCode : SourceCodeKind.Statements;
-      return Execute(scope.Engine.CreateScriptSourceFromString(statements, kind), scope);
+      return Execute(Engine.CreateScriptSourceFromString(statements, kind), scope);
     }
 
     /// <summary>Runs the file as the main module.</summary>
@@ -105,7 +105,7 @@ namespace RhinoPython
 
     public static object EvaluateExpression(string expression, ScriptScope scope)
     {
-      return scope.Engine.CreateScriptSourceFromString(expression, SourceCodeKind.Expression).Execute(scope);
+      return Engine.CreateScriptSourceFromString(expression, SourceCodeKind.Expression).Execute(scope);
     }
 
     /// <summary>Ends the engine; the next use makes a fresh one.</summary>
