@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using System.Text;
 using IronPython.Hosting;
 using Microsoft.Scripting;
@@ -66,11 +66,7 @@ namespace RhinoPython
       var paths = new List<string>();
       if (searchPaths != null)
         paths.AddRange(searchPaths);
-      foreach (var path in new[] { PythonScriptScope.GetRssLibPath(), PythonScriptScope.GetStandardLibPath() })
-      {
-        if (Directory.Exists(path) && !paths.Contains(path))
-          paths.Add(path);
-      }
+      paths.AddRange(PythonPlugIn.DefaultSearchPaths().Except(paths));
       Engine.SetSearchPaths(paths);
       var scriptcontext = Engine.ImportModule("scriptcontext");
       scriptcontext.SetVariable("doc", doc);

@@ -31,7 +31,7 @@ namespace RhinoPython
     }
 
     /// <summary>The RSS lib and Python standard lib folders, where they exist.</summary>
-    public List<string> DefaultSearchPaths()
+    public static List<string> DefaultSearchPaths()
     {
       return new[] { PythonScriptScope.GetRssLibPath(), PythonScriptScope.GetStandardLibPath() }.Where(Directory.Exists).ToList();
     }
