@@ -105,25 +105,25 @@ public class LengthExtension
   }
 
   [SpecialName, ImplicitConversionMethod]
-  public static int __len__(Vector2d pt)
+  public static int __len__(Vector2d vector)
   {
     return 2;
   }
 
   [SpecialName, ImplicitConversionMethod]
-  public static int __len__(Vector2f pt)
+  public static int __len__(Vector2f vector)
   {
     return 2;
   }
 
   [SpecialName, ImplicitConversionMethod]
-  public static int __len__(Vector3d pt)
+  public static int __len__(Vector3d vector)
   {
     return 3;
   }
 
   [SpecialName, ImplicitConversionMethod]
-  public static int __len__(Vector3f pt)
+  public static int __len__(Vector3f vector)
   {
     return 3;
   }
@@ -147,7 +147,7 @@ public class LengthExtension
   }
 
   [SpecialName, ImplicitConversionMethod]
-  public static int __len__(Line interval)
+  public static int __len__(Line line)
   {
     return 2;
   }
