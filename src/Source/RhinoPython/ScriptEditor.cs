@@ -66,29 +66,25 @@ namespace RhinoPython
       CompiledCode code = src.Compile();
       if(code != null)
       {
-        var c = new PyCompiledCode(code);
-        return c;
+        return new PyCompiledCode(code);
       }
       return null;
     }
 
     public override bool ContainsVariable(string name)
     {
-      bool rc = m_scope.ContainsVariable(name);
-      return rc;
+      return m_scope.ContainsVariable(name);
     }
 
     public override IEnumerable<string> GetVariableNames()
     {
-      IEnumerable<string> rc = m_scope.GetVariableNames();
-      return rc;
+      return m_scope.GetVariableNames();
     }
 
     public override object GetVariable(string name)
     {
       object rc;
-      bool found = m_scope.TryGetVariable(name, out rc);
-      return found ? rc : null;
+      return m_scope.TryGetVariable(name, out rc) ? rc : null;
     }
 
     public override void SetVariable(string name, object value)
@@ -169,14 +165,12 @@ namespace RhinoPython
 
     public override bool ExecuteFile(string path)
     {
-      bool rc = Execute(path, true);
-      return rc;
+      return Execute(path, true);
     }
 
     public override bool ExecuteScript(string script)
     {
-      bool rc = Execute(script, false);
-      return rc;
+      return Execute(script, false);
     }
 
     public override void SetupScriptContext(object doc)
