@@ -487,13 +487,13 @@ namespace RhinoDLR_Python
                   int img = 10;
                   if (null != evalResultType)
                   {
-                    var unType = (TypeTracker)evalResultType as NestedTypeTracker;
-                    if (null != unType)
+                    var typeTracker = (TypeTracker)evalResultType as NestedTypeTracker;
+                    if (null != typeTracker)
                     {
-                      var typeName = unType.Type;
-                      if (typeName == typeof(ReflectedEvent) || typeName == typeof(ReflectedEvent.BoundEvent))
+                      var type = typeTracker.Type;
+                      if (type == typeof(ReflectedEvent) || type == typeof(ReflectedEvent.BoundEvent))
                         img = 9;
-                      else if (typeName == typeof(BuiltinMethodDescriptor) || typeName == typeof(BuiltinFunction))
+                      else if (type == typeof(BuiltinMethodDescriptor) || type == typeof(BuiltinFunction))
                         img = 4;
                       else
                       {

@@ -297,15 +297,15 @@ namespace RhinoPython
       var sb = new StringBuilder();
       ExceptionOperations eo = Host.Engine.GetService<ExceptionOperations>();
       string error = eo.FormatException(ex);
-      var tb1 = eo.GetStackFrames(ex);
-      if(tb1 != null && tb1.Count>0)
+      var frames = eo.GetStackFrames(ex);
+      if(frames != null && frames.Count>0)
       {
         sb.AppendLine("Traceback:");
-        for (int i = 0; i < tb1.Count; i++)
+        for (int i = 0; i < frames.Count; i++)
         {
-          var name = tb1[i].GetMethodName();
-          var linenum = tb1[i].GetFileLineNumber();
-          var fname = tb1[i].GetFileName();
+          var name = frames[i].GetMethodName();
+          var linenum = frames[i].GetFileLineNumber();
+          var fname = frames[i].GetFileName();
           var str = string.Format("  line {1}, in {2}, \"{0}\"", fname, (linenum==0) ? "unknown" : linenum.ToString(), name);
           sb.AppendLine(str);
         }
