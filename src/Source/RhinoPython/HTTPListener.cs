@@ -170,8 +170,7 @@ namespace RhinoPythonHost
     }
     public void GetPythonSearchPathsResponse(HttpListenerContext context)
     {
-      string jsonText = "no python search paths";
-      jsonText = JsonConvert.SerializeObject(new {
+      string jsonText = JsonConvert.SerializeObject(new {
         Paths = m_get_default_search_paths().Select(p => new { path = p, type = "system" }).Concat(
             m_get_search_paths().Except(m_get_default_search_paths()).Select(p =>new { path = p, type = "user" }))
       });
